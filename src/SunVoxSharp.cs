@@ -168,9 +168,8 @@ namespace SunVoxSharp
 			if (useLowQuality) {
 				sv_get_flag += SV_INIT_FLAG_AUDIO_INT16; //int16 is the same format as a wav
 			}
-			// The flags computed above are not used here; the library is set to 44100 Hz stereo,
-			// which matches samplerate and the fixed WAV header.
-			int returnVersion = sv_init (null, 44100, 2, 0); //the computed flags are not passed, sv_init is called with no flags
+			// The library is set to 44100 Hz stereo, which matches samplerate and the fixed WAV header.
+			int returnVersion = sv_init (null, 44100, 2, sv_get_flag);
 
 			// The version comes back packed one byte per field, for example 0x020103 gives 2, 1,
 			// 3.
