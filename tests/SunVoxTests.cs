@@ -161,7 +161,6 @@ public class SunVoxTests
 				raised [track] = 0;
 				track.ModuleSignalPeak += (sender, e) => { if (e.module == 1) lock (raised) raised [track]++; };
 				track.listen (1);
-				track.listen (2);
 				tracks.Add (track);
 			}
 			tracks.ForEach (t => t.play ());
