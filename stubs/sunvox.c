@@ -190,9 +190,10 @@ int sv_load (int slot, const char *name)
 	int bpm = 125, tpl = 6, lines = 0, volume = 256, count = 0;
 	note_t *notes = NULL;
 	for (long p = 8; ok && p < size; ) {
+		if (p + 8 > size) { ok = 0; break; }
 		const unsigned char *c = d + p + 8;
-		uint32_t n = p + 8 <= size ? (uint32_t) le32 (d + p + 4) : 0;
-		if (p + 8 > size || n > (uint64_t) (size - p - 8)) { ok = 0; break; }
+		uint32_t n = (uint32_t) le32 (d + p + 4);
+		if (n > (uint64_t) (size - p - 8)) { ok = 0; break; }
 		if (n >= 4 && !memcmp (d + p, "BPM ", 4)) bpm = le32 (c);
 		else if (n >= 4 && !memcmp (d + p, "SPED", 4)) tpl = le32 (c);
 		else if (n >= 4 && !memcmp (d + p, "LINS", 4)) lines = le32 (c);
