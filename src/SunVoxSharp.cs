@@ -339,6 +339,7 @@ namespace SunVoxSharp
 		private List<double> listenLevels;
 		private List<SignalEvent> listenEvents;
 		private Object listenerLock;
+		private Thread listenerThread;
 
 		private bool disposed;
 		/// <summary>
@@ -398,7 +399,7 @@ namespace SunVoxSharp
 			eventApproach = EventApproach.Both;
 			// The listener thread runs until dispose sets disposed, so every track has to be
 			// disposed or the thread keeps running.
-			new System.Threading.Thread (listenLoop).Start ();
+			(listenerThread = new System.Threading.Thread (listenLoop)).Start ();
 		}
 		//returns an avalible handle in freehandles
 		private int findFreeHandle ()
@@ -477,8 +478,10 @@ namespace SunVoxSharp
 				throw new Exception ("libSunVox internal renderer is not FLOAT32!");
 			// Levels and modules are kept at matching indexes; listenLoop and getAmplitude depend
 			// on this pairing.
-			listenLevels.Add (0);
-			listenModules.Add (module);
+			lock (listenerLock) {
+				listenLevels.Add (0);
+				listenModules.Add (module);
+			}
 		}
 		/// <summary>
 		/// gets the current amplitude of a previously listened module
@@ -556,6 +559,10 @@ namespace SunVoxSharp
 			if (disposed)
 				return 0; else
 				disposed = true;
+			// Waits for the listener thread to stop reading this slot's scopes before the slot is
+			// closed, unless dispose is called from that thread.
+			if (Thread.CurrentThread != listenerThread)
+				listenerThread.Join ();
 			// Marks the slot reusable before it is closed; the shared list belongs to the
 			// SunVoxCore that created this track.
 			freeHandles [handle] = true;
