@@ -159,17 +159,17 @@ namespace SunVoxSharp
 
 			freehandles = new List<bool> ();
 
-			int sv_get_flag=SV_INIT_FLAG_NO_DEBUG_OUTPUT;//all SunVoxCores initialized by SunVoxSharp must have debug output disabled, since the library is not being used as a debug tool
+			int flags=SV_INIT_FLAG_NO_DEBUG_OUTPUT;//all SunVoxCores initialized by SunVoxSharp must have debug output disabled, since the library is not being used as a debug tool
 			renderingToSoundcard = useDefaultSoundcard;
 			if (!useDefaultSoundcard) {
-				sv_get_flag += SV_INIT_FLAG_USER_AUDIO_CALLBACK; //if not playing audio normally, this flag needs to be set up so the core can mix the audio offline
+				flags += SV_INIT_FLAG_USER_AUDIO_CALLBACK; //if not playing audio normally, this flag needs to be set up so the core can mix the audio offline
 				useLowQuality = true; //offline output is written as int16
 			}
 			if (useLowQuality) {
-				sv_get_flag += SV_INIT_FLAG_AUDIO_INT16; //int16 is the same format as a wav
+				flags += SV_INIT_FLAG_AUDIO_INT16; //int16 is the same format as a wav
 			}
 			// The library is set to 44100 Hz stereo, which matches samplerate and the fixed WAV header.
-			int returnVersion = sv_init (null, 44100, 2, sv_get_flag);
+			int returnVersion = sv_init (null, 44100, 2, flags);
 
 			// The version comes back packed one byte per field, for example 0x020103 gives 2, 1,
 			// 3.
