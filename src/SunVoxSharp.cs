@@ -422,32 +422,32 @@ namespace SunVoxSharp
 		//the loop runs every 1ms until the track is disposed
 		private unsafe void listenLoop ()
 		{
-			int listenFrequency = 1;
+			int listenInterval = 1;
 			int[] get_scope_size = new int[1];
 			int[] get_scope_offset = new int[1];
 			while (!disposed) {
 				for (int listenModulesIndex = 0; listenModulesIndex < listenModules.Count; listenModulesIndex++) {
-					int listenModulesIndexCache = listenModules [listenModulesIndex];
+					int module = listenModules [listenModulesIndex];
 					double lastamp = 0;
-					float* scope = (float*)sv_get_module_scope (handle, listenModulesIndexCache, 0, get_scope_offset, get_scope_size); 
+					float* scope = (float*)sv_get_module_scope (handle, module, 0, get_scope_offset, get_scope_size); 
 					// Masking with size-1 wraps the index in the ring buffer, which assumes the
 					// scope size is a power of two. Only every 8th of 256 samples is checked.
-					for (int i = 0, k=get_scope_offset[0], b=get_scope_size[0]-1; i < 256; i+=8)
-						lastamp = Math.Max (lastamp, Math.Abs (scope [(k+i)&b]));
+					for (int i = 0, offset=get_scope_offset[0], mask=get_scope_size[0]-1; i < 256; i+=8)
+						lastamp = Math.Max (lastamp, Math.Abs (scope [(offset+i)&mask]));
 					lock (listenerLock) {
 						// An event fires only when the amplitude is more than 20% above the last
 						// level; smaller rises just update the level.
 						if (lastamp > listenLevels [listenModulesIndex]) {
 							if (lastamp > listenLevels [listenModulesIndex] * 1.2) {
 								if (eventApproach != EventApproach.CollectEventsQueue && ModuleSignalPeak != null)
-									ModuleSignalPeak (this, new SignalEvent (listenModulesIndexCache, lastamp));
+									ModuleSignalPeak (this, new SignalEvent (module, lastamp));
 								if (eventApproach != EventApproach.FireDirectly) {
 									bool found=false;
 									// At most one queued event per module is raised to the new
 									// peak, but only when the new peak is higher; otherwise
 									// another event is added.
 									foreach (SignalEvent older in listenEvents) {
-										if (older.module == listenModulesIndexCache){
+										if (older.module == module){
 											if(older.volume<lastamp){
 												older.volume=lastamp;
 												found=true;
@@ -456,7 +456,7 @@ namespace SunVoxSharp
 										}
 									}
 									if(!found)
-								listenEvents.Add(new SignalEvent(listenModulesIndexCache,lastamp));
+								listenEvents.Add(new SignalEvent(module,lastamp));
 								}
 							}
 							listenLevels [listenModulesIndex] = lastamp;
@@ -464,7 +464,7 @@ namespace SunVoxSharp
 							listenLevels [listenModulesIndex] = Math.Max (lastamp, listenLevels [listenModulesIndex] * 0.93);
 					}
 				}
-				Thread.Sleep (listenFrequency);
+				Thread.Sleep (listenInterval);
 			}
 		}
 
