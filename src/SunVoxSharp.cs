@@ -234,26 +234,26 @@ namespace SunVoxSharp
 			//trimming silence from the head and tail
 			int headtrimindex = 0;
 			int tailtrimindex = rawrender.Length;
-			int listenindex = 0;
+			int scanindex = 0;
 			// Finds the first nonzero byte; if every byte is zero the loop ends with headtrimindex
 			// still 0, so nothing is trimmed from the head.
-			while (listenindex < tailtrimindex)
-			if (rawrender [listenindex] == 0) {
-					listenindex++;
+			while (scanindex < tailtrimindex)
+			if (rawrender [scanindex] == 0) {
+					scanindex++;
 				continue;
 			} else {
-				headtrimindex = listenindex;
+				headtrimindex = scanindex;
 				break;
 			}
-			listenindex = tailtrimindex - 1;
+			scanindex = tailtrimindex - 1;
 			// Scans back from the end but never below headtrimindex; if nothing nonzero is found,
 			// tailtrimindex stays at the full buffer length.
-			while (listenindex > headtrimindex)
-			if (rawrender [listenindex] == 0) {
-					listenindex--;
+			while (scanindex > headtrimindex)
+			if (rawrender [scanindex] == 0) {
+					scanindex--;
 				continue;
 			} else {
-				tailtrimindex = listenindex+1;
+				tailtrimindex = scanindex+1;
 				break;
 			}
 			// Rounds both trim points to 4-byte frames (two int16 channels), so a cut never splits
