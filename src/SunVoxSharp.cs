@@ -399,7 +399,7 @@ namespace SunVoxSharp
 			eventApproach = EventApproach.Both;
 			// The listener thread runs until dispose sets disposed, so every track has to be
 			// disposed or the thread keeps running.
-			(listenerThread = new System.Threading.Thread (listenLoop)).Start ();
+			(listenerThread = new Thread (listenLoop)).Start ();
 		}
 		//returns an avalible handle in freehandles
 		private int findFreeHandle ()
@@ -492,8 +492,7 @@ namespace SunVoxSharp
 				module = listenModules.IndexOf (module);
 				if (module < 0)
 								throw new Exception ("Cound not find requested module (remember to listen(); first)");
-				double ret = listenLevels [module];
-				return ret;
+				return listenLevels [module];
 			}
 		}
 		/// <summary>
