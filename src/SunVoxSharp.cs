@@ -171,8 +171,7 @@ namespace SunVoxSharp
 			// The library is set to 44100 Hz stereo, which matches samplerate and the fixed WAV header.
 			int returnVersion = sv_init (null, 44100, 2, flags);
 
-			// The version comes back packed one byte per field, for example 0x020103 gives 2, 1,
-			// 3.
+			// The version comes back packed one byte per field, for example 0x020103 gives 2, 1, 3.
 			VER_MAJOR = (returnVersion >> 16) & 0xff;
 			VER_MIN1 = (returnVersion >> 8) & 0xff;
 			VER_MIN2 = (returnVersion >> 0) & 0xff;
