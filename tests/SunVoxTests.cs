@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using SunVoxSharp;
 using Xunit;
 
@@ -28,12 +29,14 @@ public class SunVoxTests
 		return path;
 	}
 
-	// polls until the condition holds, for at most five seconds
+	// polls every millisecond until the condition holds, for at most five seconds
 	static bool Within (Func<bool> condition)
 	{
 		Stopwatch clock = Stopwatch.StartNew ();
-		while (!condition ())
+		while (!condition ()) {
 			if (clock.ElapsedMilliseconds > 5000) return false;
+			Thread.Sleep (1);
+		}
 		return true;
 	}
 
